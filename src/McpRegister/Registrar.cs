@@ -50,8 +50,8 @@ public static class Registrar
     public static RegisterReport Register(IReadOnlyList<ServerInstall> servers, RegisterEnvironment environment, Func<RegisterQuestion, bool>? question = null)
     {
         // A server whose program is missing would only make Claude report a failed start.
-        var problems = servers.Where(s => !File.Exists(s.Program)).Select(s => $"{s.Product.Name}: {s.Program} is missing.").ToList();
         var present = servers.Where(s => File.Exists(s.Program)).ToList();
+        var problems = servers.Except(present).Select(s => $"{s.Product.Name}: {s.Program} is missing.").ToList();
         if (present.Count == 0)
         {
             return new([], problems);
