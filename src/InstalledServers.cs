@@ -31,7 +31,7 @@ public static class InstalledServers
                     }
                     foreach (var id in uninstall.GetSubKeyNames())
                     {
-                        using var entry = uninstall.OpenSubKey(id);
+                        using var entry = OpenReadable(uninstall, id);
                         // Skips subkeys that cannot be opened or have no text display name.
                         if (entry?.GetValue("DisplayName") is not string name)
                         {
@@ -81,6 +81,20 @@ public static class InstalledServers
             }
         }
         return folders;
+    }
+
+    /// <summary>The subkey, or null when it is missing or the current user may not read it.</summary>
+    static RegistryKey? OpenReadable(RegistryKey parent, string name)
+    {
+        try
+        {
+            return parent.OpenSubKey(name);
+        }
+        catch (System.Security.SecurityException)
+        {
+            // One entry the user may not read should not end the scan of the entries after it.
+            return null;
+        }
     }
 
     static readonly Dictionary<ushort, string[]> Names = new()
