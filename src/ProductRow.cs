@@ -1,7 +1,7 @@
-using Obrenix.Licensing;
-using Obrenix.McpRegister;
-
 using System.Windows.Media;
+
+using Obrenix.Licensing;
+
 namespace Obrenix.McpManager;
 
 /// <summary>One row of the host's own table: the product, what is installed of it, and its licence.</summary>
