@@ -10,7 +10,7 @@ namespace Obrenix.McpManager;
 /// <summary>
 /// Entry point. A command-line switch acts once and exits; otherwise the app opens its window.
 /// </summary>
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     /// <summary>Runs a command-line action, or opens the window if there is none.</summary>
     protected override void OnStartup(StartupEventArgs e)
@@ -36,7 +36,7 @@ public partial class App : System.Windows.Application
         if (code is { } ran)
         {
             // A failed write to the console must not stop the exit code from being returned.
-            try { System.Console.Out.WriteLine(output); } catch (IOException) { }
+            try { Console.Out.WriteLine(output); } catch (IOException) { }
             Shutdown(ran);
             return;
         }

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
                                                                      {
   InitializeComponent ();
   Title = $"OBRENIX MCP Manager {typeof (MainWindow).Assembly.GetName ().Version?.ToString (3)}";
-  if ((Environment.GetEnvironmentVariable ("OBRENIX_MCPMANAGER_TEST_ROOT") is {Length: > 0} root))
+  if (Environment.GetEnvironmentVariable ("OBRENIX_MCPMANAGER_TEST_ROOT") is {Length: > 0} root)
   Title += $" (test run: Claude configs under {root})";
   Refresh ();
                                                                      }
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
   private void Register_Click (object sender, RoutedEventArgs e)
   {
   // Tag carries the row the button was built for in the list template.
-  if ((sender is FrameworkElement {Tag: ProductRow row} && row.Folder is {} folder))
+  if (sender is FrameworkElement {Tag: ProductRow row} && row.Folder is {} folder)
   RegisterWithClaude ([new ServerInstall (row.Product, folder)], row.Name);
   }
 
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
   // is left out until Refresh, and a missing ItemsSource counts as no rows.
   var servers  = (ProductList.ItemsSource as IEnumerable <ProductRow> ?? []).Where (r => r.Folder is not null).Select (r => new ServerInstall (r.Product, r.Folder!)).ToList ();
 
-  if ((servers.Count is 0))
+  if (servers.Count is 0)
                                                                      {
     SetStatus ("No OBRENIX MCP servers are installed.", false);
 
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
   {
   // The wait cursor covers the registrar's file work. The question callback clears it first, so
   // the prompt does not show a busy cursor.
-  Mouse.OverrideCursor  = System.Windows.Input.Cursors.Wait;
+  Mouse.OverrideCursor  = Cursors.Wait;
   report                = Registrar.Register (servers, environment, question: q =>
                                                                             {
                                                                             Mouse.OverrideCursor = null;
@@ -170,13 +170,13 @@ public partial class MainWindow : Window
 
   private void Buy_Click (object sender, RoutedEventArgs e)
   {
-  if ((sender is FrameworkElement {Tag: ProductRow row}))
+  if (sender is FrameworkElement {Tag: ProductRow row})
     Open (row.BuyUrl);
   }
 
   private void Manual_Click (object sender, RoutedEventArgs e)
   {
-  if ((sender is FrameworkElement {Tag: ProductRow row}))
+  if (sender is FrameworkElement {Tag: ProductRow row})
     Open (Manuals.For (row.Product, row.Server));
   }
 
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
 
     // Each activation would otherwise put the same key back. Because of this check, once the user
     // clears the box, the same clipboard key is not filled in again.
-    if ((key == _lastClipboardKey || KeyBox.Text.Contains (key, StringComparison.Ordinal)))
+    if (key == _lastClipboardKey || KeyBox.Text.Contains (key, StringComparison.Ordinal))
       return;
 
     _lastClipboardKey  = key;
@@ -256,7 +256,7 @@ public partial class MainWindow : Window
   {
   var key = KeyBox.Text;
 
-  if ((String.IsNullOrWhiteSpace (key)))
+  if (String.IsNullOrWhiteSpace (key))
                                                                      {
     SetStatus ("Paste a licence key first.", false);
 
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
                                                                      }
 
   // Keys for the main program are refused here with a pointer to where they belong.
-  if ((!decoded.IsSpinOff))
+  if (!decoded.IsSpinOff)
                                                                      {
     SetStatus ("This is an OBRENIX licence key: install it in OBRENIX (Licence...).", false);
 
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
   // A key is installed under the first listed product it covers.
   var product  = Products.SpinOffs.FirstOrDefault (decoded.Covers);
 
-  if ((product is null))
+  if (product is null)
                                                                      {
     SetStatus ("This key is for a product this version of the manager does not know. Update the MCP Manager.", false);
 
@@ -355,7 +355,7 @@ public sealed class RegisterResultRow
   public String Details => Result.Path + "\n" + Result.Message + (Result.BackupPath is null ? "" : "\nBackup: " + Result.BackupPath);
 }
 
-public partial class RegisterResultsWindow : System.Windows.Window
+public partial class RegisterResultsWindow : Window
                                   {
   private readonly RegisterReport _report;
 
