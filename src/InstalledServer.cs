@@ -1,3 +1,3 @@
 namespace Obrenix.McpManager;
-/// <summary>One of the host's own servers as the uninstaller saw it.</summary>
+/// <summary>One of OBRENIX's MCP servers as the uninstaller saw it.</summary>
 public sealed record InstalledServer(string Version, string Folder);

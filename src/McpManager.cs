@@ -38,10 +38,10 @@ public partial class MainWindow : Window
 
   MachineIdBox.Text = machineId;
 
-  var pc  = MachineFingerprint.DomainJoined (out var domain);
+  var domainJoined  = MachineFingerprint.DomainJoined (out var domain);
 
-  PcStatus.Text = pc ? $"This PC is joined to {domain}, so it counts as commercial: the MCP servers need commercial licences after their trials."
-                     : "Personal licences cover this PC (it is not joined to a domain).";
+  PcStatus.Text = domainJoined ? $"This PC is joined to {domain}, so it counts as commercial: the MCP servers need commercial licences after their trials."
+                               : "Personal licences cover this PC (it is not joined to a domain).";
 
   var rows = new List <ProductRow> ();
 

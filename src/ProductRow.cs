@@ -4,7 +4,7 @@ using Obrenix.Licensing;
 
 namespace Obrenix.McpManager;
 
-/// <summary>One row of the host's own table: the product, what is installed of it, and its licence.</summary>
+/// <summary>One row of the window's server table: the product, what is installed of it, and its licence.</summary>
 public sealed class ProductRow
 {
     public required Product Product { get; init; }
