@@ -22,7 +22,6 @@ public partial class App : Application
             // The trial commands run first; a null result means neither set of commands applied,
             // and only then does the window open.
             code = TrialStarter.RunFromArgs(e.Args, out output, null);
-            // The trial commands get first refusal, then the registration ones.
             code ??= RegisterCommand.RunFromArgs(e.Args, InstalledServers.Folders, ref output, null);
         }
         catch (Exception ex)
